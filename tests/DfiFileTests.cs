@@ -19,7 +19,7 @@ namespace Dfi.Tests {
         }
 
         /// <summary>
-        /// Writes a DFI file laid out as ../shared/dfi-layout.md says: the header, the info block
+        /// Writes a DFI file laid out as DfiFile reads it: the header, the info block
         /// at 56, blobs of bytes 24, 25, ... at 80 (18 bytes) and 98 (50 bytes), then the
         /// directory, XORed as the format encodes it, at 148.
         /// </summary>
