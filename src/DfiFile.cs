@@ -60,11 +60,11 @@ namespace Microsoft.UltraCam.Dfi.Managed {
             catch (Exception e) { throw new Exception("Cannot find file " + fileName + ": " + e.Message); }
 
             m_Reader = new BinaryReader(m_FileStream, Encoding.Default);
-            if (!this.ReaderDfiHeader()) {
-                Close();
-                return false;
-            }
             try {
+                if (!this.ReaderDfiHeader()) {
+                    Close();
+                    return false;
+                }
                 return this.ReadBlobInfo();
             }
             catch (Exception e) {

@@ -123,6 +123,11 @@ namespace Dfi.Tests {
 
             Exception e = Assert.Throws<Exception>(() => m_Dfi.Open(m_Path + ".missing"));
             Assert.StartsWith("Cannot find file " + m_Path + ".missing", e.Message);
+
+            // A file shorter than the header throws, and leaves the file closed.
+            File.WriteAllBytes(m_Path, new byte[10]);
+            Assert.Throws<EndOfStreamException>(() => m_Dfi.Open(m_Path));
+            File.Open(m_Path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
         }
 
         [Fact]
