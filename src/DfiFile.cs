@@ -61,7 +61,7 @@ namespace Microsoft.UltraCam.Dfi.Managed {
 
             m_Reader = new BinaryReader(m_FileStream, Encoding.Default);
             try {
-                if (!this.ReaderDfiHeader()) {
+                if (!this.ReadDfiHeader()) {
                     Close();
                     return false;
                 }
@@ -79,7 +79,7 @@ namespace Microsoft.UltraCam.Dfi.Managed {
             m_FileStream    = stream;
             m_Reader        = new BinaryReader(m_FileStream, Encoding.Default);
 
-            return ReaderDfiHeader() && ReadBlobInfo();
+            return ReadDfiHeader() && ReadBlobInfo();
         }
 
 
@@ -162,7 +162,7 @@ namespace Microsoft.UltraCam.Dfi.Managed {
             return true;
         }
 
-        private bool ReaderDfiHeader() {
+        private bool ReadDfiHeader() {
             // These header fields are stored in the opposite byte order to what BinaryReader
             // reads, so each value is byte-swapped. Example: bytes 00 00 01 00 read as 0x00010000
             // and become 256.
