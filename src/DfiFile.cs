@@ -109,12 +109,12 @@ namespace Microsoft.UltraCam.Dfi.Managed {
                 // A short line, a bad number or a second "info" entry all surface as this one
                 // exception.
                 if (entry.StartsWith("info.bin")) {
-                    string[] entries = entry.Split(",".ToCharArray());
+                    string[] fields = entry.Split(",".ToCharArray());
                     try {
-                        m_BlobInfo.Add("info", new KeyValuePair<ulong, ulong>(Convert.ToUInt64(entries[5]), Convert.ToUInt64(entries[4])));
+                        m_BlobInfo.Add("info", new KeyValuePair<ulong, ulong>(Convert.ToUInt64(fields[5]), Convert.ToUInt64(fields[4])));
                         // Moving the file position here is harmless because the directory is
                         // parsed from its own in-memory copy.
-                        m_Reader.BaseStream.Position = (long)Convert.ToUInt64(entries[5]);
+                        m_Reader.BaseStream.Position = (long)Convert.ToUInt64(fields[5]);
                         // Inside the info block, width, height and level count are read without
                         // byte swapping, unlike the header.
                         m_Reader.ReadUInt32(); m_Reader.ReadUInt32(); m_Reader.ReadUInt32();
@@ -126,14 +126,14 @@ namespace Microsoft.UltraCam.Dfi.Managed {
                     catch { throw new Exception("Cannot find image info block"); }
                 }
                 else if (entry.StartsWith("/userdata") || entry.StartsWith("/vrlib")) {
-                    string entry2 = dirReader.ReadLine();
-                    while (entry2 != "..") {
-                        string[] entries = entry2.Split(",".ToCharArray());
+                    string sectionEntry = dirReader.ReadLine();
+                    while (sectionEntry != "..") {
+                        string[] fields = sectionEntry.Split(",".ToCharArray());
                         try {
-                            m_BlobInfo.Add(entries[0], new KeyValuePair<ulong, ulong>(Convert.ToUInt64(entries[5]), Convert.ToUInt64(entries[4])));
+                            m_BlobInfo.Add(fields[0], new KeyValuePair<ulong, ulong>(Convert.ToUInt64(fields[5]), Convert.ToUInt64(fields[4])));
                         }
                         catch { throw new Exception("Cannot find image info block"); }
-                        entry2 = dirReader.ReadLine();
+                        sectionEntry = dirReader.ReadLine();
                     }
                 }
             }
